@@ -106,8 +106,7 @@ internal static class Setup
     /// </summary>
     private static void CreateShortcut(string link, string target)
     {
-        var shellType = Type.GetTypeFromProgID("WScript.Shell");
-        dynamic shell = Activator.CreateInstance(shellType);
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic shortcut = shell.CreateShortcut(link);
         shortcut.TargetPath = target;
         shortcut.WorkingDirectory = Path.GetDirectoryName(target);
