@@ -164,13 +164,14 @@ internal static class Setup
             WindowStyle = ProcessWindowStyle.Hidden,
             CreateNoWindow = true
         };
-        // The message below shows while the hidden cmd waits. With cmd's "&", each rmdir runs
-        // whatever the previous command's result, so the data folder is still removed if the
-        // install folder is not.
-        Process.Start(script);
-
         MessageBox.Show("MiceRaid se ha desinstalado.", AppName, MessageBoxButtons.OK,
             MessageBoxIcon.Information);
+
+        // cmd starts only once the message above is closed, so its wait outlasts this process
+        // however long the message stays open. With cmd's "&", each rmdir runs whatever the
+        // previous command's result, so the data folder is still removed if the install folder
+        // is not.
+        Process.Start(script);
     }
 }
 
@@ -219,9 +220,11 @@ internal class SetupForm : Form
         BackColor = Color.FromArgb(18, 18, 22);
 
         var logo = new PictureBox { Width = 220, Height = 220, Left = 100, Top = 18, SizeMode = PictureBoxSizeMode.Zoom };
+        // The copy no longer needs the stream, which is closed here.
         using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png"))
+        using (var image = Image.FromStream(stream))
         {
-            logo.Image = Image.FromStream(stream);
+            logo.Image = new Bitmap(image);
         }
 
         var title = new Label

@@ -157,16 +157,24 @@ public class SetupTests
         Setup.Install(desktopShortcut: true);
         Directory.CreateDirectory(GameData);
         var answers = "";
+        var keptWhileRunning = false;
         RunMain("/UNINSTALL", box =>
         {
             // The question offers Yes and No; the closing message only OK.
             answers += box.Controls.OfType<Button>().Any(b => b.Text == "Yes") ? "Yes" : "OK";
+            if (answers.EndsWith("OK"))
+            {
+                // Left open past cmd's two-second wait, the uninstaller still runs from its folder.
+                Thread.Sleep(2500);
+                keptWhileRunning = Directory.Exists(InstallDir);
+            }
             Click(box, answers.EndsWith("Yes") ? "Yes" : "OK");
         });
 
         Assert.False(File.Exists(DesktopLink) || File.Exists("MiceRaid.lnk"));
         Assert.Null(Registry.CurrentUser.OpenSubKey(UninstallKey));
         Assert.Equal("YesOK", answers);
+        Assert.True(keptWhileRunning);
         Assert.True(Eventually(() => !Directory.Exists(InstallDir) && !Directory.Exists(GameData)));
     }
 
