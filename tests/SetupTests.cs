@@ -37,8 +37,7 @@ public class SetupTests
         {
             timer.Tick += (s, e) => act(Application.OpenForms.Cast<Form>().Last());
             timer.Start();
-            typeof(SetupForm).Assembly.GetType("Setup")
-                .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)
+            typeof(Setup).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)
                 .Invoke(null, new object[] { argument == null ? new string[0] : new[] { argument } });
         }
     }
